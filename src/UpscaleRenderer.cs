@@ -80,12 +80,13 @@ sealed class UpscaleRenderer : MonoBehaviour
     void OnPreCull()
     {
         _jittered = false;
-        // _inW stays 0 until Ensure has run once, so the first upscaled frame is rendered without
-        // jitter.
-        if (!Active || _inW < 1) return;
+        if (!Active) return;
 
         // The upscalers need depth and motion vectors, which the game's cameras don't write on their own.
         _cam.depthTextureMode |= DepthTextureMode.MotionVectors | DepthTextureMode.Depth;
+        // _inW stays 0 until Ensure has run once, so the first upscaled frame is rendered without
+        // jitter.
+        if (_inW < 1) return;
 
         // Longer jitter sequences for larger upscaling ratios, between 8 and 128 phases.
         float stride = (float)_outW / _inW;

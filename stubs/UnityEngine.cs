@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Numerics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using UnityEngine.Events;
@@ -312,11 +313,11 @@ public static class Graphics
     {
         if (source is not RenderTexture s || s.GetNativeTexturePtr() == IntPtr.Zero || !dest) return;
         dest.Create();
-        float* from = (float*)s.GetNativeTexturePtr(), to = (float*)dest.GetNativeTexturePtr();
+        // A pixel's four floats are moved as one.
+        Vector4* from = (Vector4*)s.GetNativeTexturePtr(), to = (Vector4*)dest.GetNativeTexturePtr();
         for (int y = 0; y < dest.height; y++)
             for (int x = 0; x < dest.width; x++)
-                for (int c = 0; c < 4; c++)
-                    to[(y * dest.width + x) * 4 + c] = from[(y * s.height / dest.height * s.width + x * s.width / dest.width) * 4 + c];
+                to[y * dest.width + x] = from[y * s.height / dest.height * s.width + x * s.width / dest.width];
     }
 
     // Runs each plug-in event at once, as the render thread would.
