@@ -23,8 +23,9 @@ dialog.InitializeUpscalingAlgorithmsDropdown();
 dialog.SetSettingsFromState();
 GuiDropdown upscaling = dialog.gameObject.GetComponentInChildren<GuiDropdown>(true);
 Console.WriteLine("Upscaling options: " + string.Join(", ", upscaling.options.Select(o => o.text)));
-if (args.Length > 0)
-    upscaling.value = upscaling.options.FindIndex(o => o.text.Contains(args[0], StringComparison.OrdinalIgnoreCase));
+int choice = args.Length > 0 ? upscaling.options.FindIndex(o => o.text.Contains(args[0], StringComparison.OrdinalIgnoreCase)) : -1;
+if (choice >= 0) upscaling.value = choice;
+else if (args.Length > 0) Console.WriteLine($"No option matches \"{args[0]}\"");
 Console.WriteLine("Chosen: " + upscaling.options[upscaling.value].text);
 foreach (GuiDropdown row in dialog.gameObject.GetComponentsInChildren<GuiDropdown>(true).Skip(1))
 {
