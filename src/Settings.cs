@@ -60,11 +60,11 @@ static class Settings
         try
         {
             GuiDropdown upscaling = UpscalingField(__instance);
-            List<QualityDropdownData> datas = DropdownsField(__instance);
+            List<QualityDropdownData> dropdowns = DropdownsField(__instance);
             RectTransform list = ListField(__instance);
             // The state is registered only when every game field is found, so the other patches do
             // nothing for this dialog otherwise.
-            if (upscaling == null || datas == null || datas.Count == 0 || list == null) return;
+            if (upscaling == null || dropdowns == null || dropdowns.Count == 0 || list == null) return;
 
             Ui ui = new()
             {
@@ -85,17 +85,16 @@ static class Settings
                 }
             upscaling.AddOptions(labels);
 
-            int game = ui.gameOptions;
-            List<int> ours = new();
+            List<int> values = new();
             // The game's entries keep their indices; every one of ours maps to the game's option
             // 0, so the game stores that while ours is chosen.
-            for (int i = 0; i < game; i++) ours.Add(i);
-            for (int i = 0; i < ui.listed.Count; i++) ours.Add(0);
+            for (int i = 0; i < ui.gameOptions; i++) values.Add(i);
+            for (int i = 0; i < ui.listed.Count; i++) values.Add(0);
 
             // Assumes the upscaling row is the last quality dropdown; it is replaced to cover the
             // longer option list.
-            datas[datas.Count - 1] = new QualityDropdownData(
-                GraphicsSettingInt.UpscalingAlgorithm, upscaling, null, ours);
+            dropdowns[dropdowns.Count - 1] = new QualityDropdownData(
+                GraphicsSettingInt.UpscalingAlgorithm, upscaling, null, values);
 
             ui.modelRow = Row(upscaling, list, "DLSS model", ModelNames, out ui.model);
             ui.sharpRow = Row(upscaling, list, "FSR sharpness", SharpNames, out ui.sharpness);
@@ -113,13 +112,13 @@ static class Settings
     // that hold no other dropdown, and placed right after the game's row in the list.
     static GameObject Row(GuiDropdown template, RectTransform list, string title, string[] options, out GuiDropdown dropdown)
     {
-        Transform on = template.transform, under = on;
-        while (on.parent != null && on.parent != list && on.parent.GetComponentsInChildren<GuiDropdown>(true).Length == 1) on = on.parent;
-        while (under.parent != null && under.parent != list) under = under.parent;
+        Transform copied = template.transform, gameRow = copied;
+        while (copied.parent != null && copied.parent != list && copied.parent.GetComponentsInChildren<GuiDropdown>(true).Length == 1) copied = copied.parent;
+        while (gameRow.parent != null && gameRow.parent != list) gameRow = gameRow.parent;
 
-        GameObject row = UnityEngine.Object.Instantiate(on.gameObject, list, false);
+        GameObject row = UnityEngine.Object.Instantiate(copied.gameObject, list, false);
         row.name = "ZennoLor_" + title;
-        row.transform.SetSiblingIndex(under.GetSiblingIndex() + 1);
+        row.transform.SetSiblingIndex(gameRow.GetSiblingIndex() + 1);
 
         dropdown = row.GetComponentInChildren<GuiDropdown>(true);
         // The copy keeps the game's listeners from instantiation; they would write game settings
@@ -161,7 +160,7 @@ static class Settings
 
         int s = 0;
         // Nearest step within 0.01, else Off; 0.3 from the config shows as Off.
-        for (int i2 = 0; i2 < Sharp.Length; i2++) if (Mathf.Abs(Sharp[i2] - Plugin.Sharpness.Value) < .01f) s = i2;
+        for (int step = 0; step < Sharp.Length; step++) if (Mathf.Abs(Sharp[step] - Plugin.Sharpness.Value) < .01f) s = step;
         ui.sharpness.SetValueWithoutNotify(s);
 
         Refresh(ui);
