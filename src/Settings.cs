@@ -42,7 +42,7 @@ static class Settings
         internal GameObject modelRow, sharpRow;
         internal int gameOptions;
         internal RectTransform list;
-        internal readonly List<Upscaler> listed = new(4);
+        internal readonly List<Upscaler> listed = new(Order.Length);
     }
 
     static Upscaler Selected(Ui ui)
