@@ -188,7 +188,7 @@ sealed class UpscaleRenderer : MonoBehaviour
         Graphics.Blit(depth, _depth);
         Graphics.Blit(motion, _motion);
 
-        bool fsr3 = want == Upscaler.FSR3 || want == Upscaler.FSR4;
+        bool fsr = want == Upscaler.FSR3 || want == Upscaler.FSR4;
         Native.Params p = new()
         {
             backend = (int)want,
@@ -203,7 +203,7 @@ sealed class UpscaleRenderer : MonoBehaviour
             jitterY = want == Upscaler.DLSS ? -_jitter.y : _jitter.y,
             mvScaleX = -_inW, mvScaleY = -_inH,
 
-            sharpness = fsr3 ? Mathf.Clamp01(Plugin.Sharpness.Value) : 0f,
+            sharpness = fsr ? Mathf.Clamp01(Plugin.Sharpness.Value) : 0f,
             frameTimeMs = Time.unscaledDeltaTime * 1000f,
             cameraNear = _cam.nearClipPlane,
             cameraFar = _cam.farClipPlane,
