@@ -185,7 +185,7 @@ public sealed class Plugin : BaseUnityPlugin
     /// Out-of-range config values are clamped; for example 7 becomes 4 (XeSS) and -1 becomes 0
     /// (none).
     /// </summary>
-    internal static Upscaler Current => (Upscaler)Mathf.Clamp(UpscalerConfig.Value, 0, 4);
+    internal static Upscaler Current => (Upscaler)Mathf.Clamp(UpscalerConfig.Value, (int)Upscaler.None, (int)Upscaler.XeSS);
 
     void Awake()
     {
